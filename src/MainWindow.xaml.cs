@@ -59,7 +59,7 @@ public partial class MainWindow : Window
     {
         _appPreferences = _appPreferences with
         {
-            Language = _appPreferences.Language == AppLanguage.En ? AppLanguage.Hi : AppLanguage.En
+            Language = _appPreferences.Language == AppLanguage.En ? AppLanguage.Th : AppLanguage.En
         };
         _preferences.Save(_appPreferences);
         ApplyLanguage();
@@ -714,10 +714,9 @@ public partial class MainWindow : Window
             stream.Seek(_activeLogLength, SeekOrigin.Begin);
             using var reader = new StreamReader(stream);
             var text = reader.ReadToEnd();
-            // The offset moves to the length measured before reading. Bytes written between
-            // FileInfo and ReadToEnd are read now and read again on the next tick, so a line can
-            // appear twice.
-            _activeLogLength = info.Length;
+            // The offset moves to where the read ended, so bytes written after FileInfo was taken
+            // are not read twice.
+            _activeLogLength = stream.Position;
             // Only the last 12 new lines of each tick are shown. A burst of output between ticks
             // loses its earlier lines, including a " complete" marker among them.
             foreach (var line in text.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries).TakeLast(12))

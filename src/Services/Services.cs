@@ -265,9 +265,8 @@ public sealed class HardwareInventoryService
     private static HardwareInfoSection BuildSingle(string title, string summary, string scope, IReadOnlyList<string> properties, string copyHint)
     {
         // Only the first instance is used. If the query returns nothing, or returns a record whose
-        // rows were all empty, the section shows a status line instead; an empty record is not
-        // null, so it passes through as an empty item list.
-        var item = Query(scope, properties).FirstOrDefault() ?? [new("Status", "No data reported")];
+        // rows were all empty, the section shows a status line instead.
+        var item = Query(scope, properties).FirstOrDefault() is { Count: > 0 } first ? first : [new("Status", "No data reported")];
         return BuildSection(title, summary, copyHint, item);
     }
 
@@ -387,5 +386,142 @@ public sealed class HardwareInventoryService
             suffix++;
         }
         return $"{value:N2} {suffixes[suffix]} ({bytes:N0} bytes)";
+    }
+}
+
+public sealed class SystemSnapshotService
+{
+    public IReadOnlyList<DashboardMetric> GetMetrics(LocalizationService text, AppLanguage language) =>
+    [
+        new("Computer", Environment.MachineName, Environment.UserName),
+        new("Operating System", RuntimeInformation.OSDescription, RuntimeInformation.OSArchitecture.ToString()),
+        new("Logical Processors", Environment.ProcessorCount.ToString(), text.Get("metric.processor.detail", language))
+    ];
+}
+
+/// <summary>
+/// App-only self-update: reads the manifest, downloads the portable build into UpdatesDir, checks
+/// its size and SHA-256, and hands the verified file to an elevated apply helper.
+/// </summary>
+public sealed class SystemCareUpdateService
+{
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(60) };
+    private static readonly JsonSerializerOptions ManifestJson = new(JsonSerializerDefaults.Web);
+    private readonly AppPaths _paths;
+    private readonly ProcessRunner _runner = new();
+    private readonly IReadOnlyList<string> _manifestUrls;
+
+    public SystemCareUpdateService(AppPaths paths, IReadOnlyList<string>? manifestUrls = null)
+    {
+        _paths = paths;
+        _manifestUrls = manifestUrls ?? ["https://updates.example/update/manifest.json", "https://updates.example/updates/system-care.json"];
+    }
+
+    public string CurrentVersion => "1.3.0";
+
+    public async Task<UpdateCheckResult> CheckAsync()
+    {
+        var manifest = await ReadManifestAsync();
+        // Compared as versions, so 1.10.0 is newer than 1.9.0.
+        return Version.Parse(manifest.Version) > Version.Parse(CurrentVersion)
+            ? new UpdateCheckResult(true, $"SystemCare {manifest.Version} is available.", manifest)
+            : new UpdateCheckResult(false, $"SystemCare {CurrentVersion} is up to date.", manifest);
+    }
+
+    public async Task<string> DownloadPortableAsync(DesktopUpdateManifest manifest, IProgress<string> progress)
+    {
+        _paths.Ensure();
+        var target = Path.Combine(_paths.UpdatesDir, $"SystemCare_{manifest.Version}.exe");
+        try
+        {
+            progress.Report($"Downloading {manifest.PortableDownloadUrl}");
+            using (var response = await Http.GetAsync(manifest.PortableDownloadUrl, HttpCompletionOption.ResponseHeadersRead))
+            {
+                response.EnsureSuccessStatusCode();
+                await using var source = await response.Content.ReadAsStreamAsync();
+                await using var file = File.Create(target);
+                var buffer = new byte[81920];
+                long received = 0, reportedTenth = 0;
+                int read;
+                while ((read = await source.ReadAsync(buffer)) > 0)
+                {
+                    await file.WriteAsync(buffer.AsMemory(0, read));
+                    received += read;
+                    // Reports each tenth of the expected size, not every buffer.
+                    if (received * 10 / Math.Max(manifest.PortableSizeBytes, 1) is var tenth && tenth != reportedTenth)
+                    {
+                        reportedTenth = tenth;
+                        progress.Report($"Downloaded {received:N0} of {manifest.PortableSizeBytes:N0} bytes");
+                    }
+                }
+            }
+
+            if (new FileInfo(target).Length != manifest.PortableSizeBytes)
+            {
+                throw new UpdateException("UPD-DOWNLOAD", $"The download has {new FileInfo(target).Length:N0} bytes, the manifest expects {manifest.PortableSizeBytes:N0}.", "Check the network connection and try again.");
+            }
+
+            progress.Report("Verifying SHA-256");
+            await using (var file = File.OpenRead(target))
+            {
+                var hash = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(file));
+                if (!hash.Equals(manifest.PortableSha256, StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new UpdateException("UPD-HASH", $"The download's SHA-256 {hash} does not match the manifest.", "Do not install this file. Try again later or contact the publisher.");
+                }
+            }
+
+            return target;
+        }
+        catch (Exception exception)
+        {
+            File.Delete(target);
+            if (exception is UpdateException)
+            {
+                throw;
+            }
+
+            throw new UpdateException("UPD-DOWNLOAD", "The update could not be downloaded: " + exception.Message, "Check the network connection and try again.", exception);
+        }
+    }
+
+    public string StartApplyHelper(string portablePath)
+    {
+        var executable = Environment.ProcessPath ?? throw new InvalidOperationException("The running executable was not found.");
+        var script = $@"$processId = {Environment.ProcessId}
+$portablePath = {ProcessRunner.QuotePowerShell(portablePath)}
+$executablePath = {ProcessRunner.QuotePowerShell(executable)}
+Write-SystemCareLog ""Waiting for SystemCare process $processId to exit""
+Wait-Process -Id $processId -ErrorAction SilentlyContinue
+Write-SystemCareLog ""Replacing $executablePath""
+Copy-Item -LiteralPath $portablePath -Destination $executablePath -Force
+Write-SystemCareLog ""Starting $executablePath""
+Start-Process -FilePath $executablePath";
+        return _runner.StartElevatedPowerShellScript("SystemCare update", script, "system_care_update", _paths).LogPath;
+    }
+
+    private async Task<DesktopUpdateManifest> ReadManifestAsync()
+    {
+        var failures = new List<string>();
+        foreach (var url in _manifestUrls)
+        {
+            try
+            {
+                var manifest = JsonSerializer.Deserialize<DesktopUpdateManifest>(await Http.GetStringAsync(url), ManifestJson);
+                if (manifest is null || !Version.TryParse(manifest.Version, out _) || string.IsNullOrWhiteSpace(manifest.PortableDownloadUrl) || string.IsNullOrWhiteSpace(manifest.PortableSha256))
+                {
+                    failures.Add($"{url}: not a valid manifest (version, portable URL and SHA-256 are required).");
+                    continue;
+                }
+
+                return manifest with { SourceUrl = url };
+            }
+            catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or JsonException)
+            {
+                failures.Add($"{url}: {exception.Message}");
+            }
+        }
+
+        throw new UpdateException("UPD-MANIFEST", "No valid update manifest could be read.\r\n" + string.Join("\r\n", failures), "Check the network connection and try again later.");
     }
 }

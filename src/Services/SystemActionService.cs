@@ -93,9 +93,9 @@ public sealed class SystemActionService
         if (string.IsNullOrWhiteSpace(profileName))
         {
             // Fallback when not connected: this takes the first line of the profile list that has
-            // a colon followed by text, so the result is a saved profile rather than the active
-            // one.
-            profileName = MatchFirst(profiles.Output, @":\s*(.+)$");
+            // a colon followed by text on the same line, so the result is a saved profile rather
+            // than the active one.
+            profileName = MatchFirst(profiles.Output, @":[ \t]*(\S.*)$");
         }
         if (string.IsNullOrWhiteSpace(interfaceName) || string.IsNullOrWhiteSpace(profileName))
         {

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace GardeLia.SystemCare;
+
+public partial class App : Application
+{
+}
