@@ -432,6 +432,7 @@ public sealed class SystemCareUpdateService
     {
         _paths.Ensure();
         var target = Path.Combine(_paths.UpdatesDir, $"SystemCare_{manifest.Version}.exe");
+        long received = 0;
         try
         {
             progress.Report($"Downloading {manifest.PortableDownloadUrl}");
@@ -441,7 +442,7 @@ public sealed class SystemCareUpdateService
                 await using var source = await response.Content.ReadAsStreamAsync();
                 await using var file = File.Create(target);
                 var buffer = new byte[81920];
-                long received = 0, reportedTenth = 0;
+                long reportedTenth = 0;
                 int read;
                 while ((read = await source.ReadAsync(buffer)) > 0)
                 {
@@ -456,9 +457,9 @@ public sealed class SystemCareUpdateService
                 }
             }
 
-            if (new FileInfo(target).Length != manifest.PortableSizeBytes)
+            if (received != manifest.PortableSizeBytes)
             {
-                throw new UpdateException("UPD-DOWNLOAD", $"The download has {new FileInfo(target).Length:N0} bytes, the manifest expects {manifest.PortableSizeBytes:N0}.", "Check the network connection and try again.");
+                throw new UpdateException("UPD-DOWNLOAD", $"The download has {received:N0} bytes, the manifest expects {manifest.PortableSizeBytes:N0}.", "Check the network connection and try again.");
             }
 
             progress.Report("Verifying SHA-256");

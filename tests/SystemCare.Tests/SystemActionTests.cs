@@ -11,9 +11,7 @@ public class SystemActionTests
 
     public SystemActionTests() => _actions = new SystemActionService(_paths, new ProcessRunner());
 
-    private string ReadScript(string name) => File.ReadAllText(Path.Combine(_paths.UpdatesDir, name + ".ps1"));
-
-    private void DeleteScript(string name) => File.Delete(Path.Combine(_paths.UpdatesDir, name + ".ps1"));
+    private string ScriptPath(string name) => Path.Combine(_paths.UpdatesDir, name + ".ps1");
 
     [Fact]
     public async Task FolderPreviewListsTwelveFoldersAndMovesNothing()
@@ -39,16 +37,16 @@ public class SystemActionTests
     [Fact]
     public async Task RdpPortIsCheckedThenWrittenIntoTheHelper()
     {
-        DeleteScript("rdp_port");
+        File.Delete(ScriptPath("rdp_port"));
         foreach (var port in new[] { 0, 65536 })
         {
             Assert.False((await _actions.RunAsync("rdp-port", port)).Success);
         }
-        Assert.False(File.Exists(Path.Combine(_paths.UpdatesDir, "rdp_port.ps1")));
+        Assert.False(File.Exists(ScriptPath("rdp_port")));
 
         // The UAC start (runas) is not available on Linux; the helper script is written before it.
         await Assert.ThrowsAsync<Win32Exception>(() => _actions.RunAsync("rdp-port", 3390));
-        var script = ReadScript("rdp_port");
+        var script = File.ReadAllText(ScriptPath("rdp_port"));
         Assert.Contains("$logPath = ", script);
         Assert.Contains("function Write-SystemCareLog", script);
         Assert.Contains("Write-SystemCareLog 'RDP port setup started'", script);
@@ -94,9 +92,9 @@ public class SystemActionTests
             Assert.Contains("=== Profiles ===", status.Detail);
             Assert.Contains("All User Profile     : HomeNet", status.Detail);
 
-            DeleteScript("wifi_recovery");
+            File.Delete(ScriptPath("wifi_recovery"));
             await Assert.ThrowsAsync<Win32Exception>(() => _actions.RunAsync("wifi-recovery"));
-            var script = ReadScript("wifi_recovery");
+            var script = File.ReadAllText(ScriptPath("wifi_recovery"));
             Assert.Contains("netsh wlan connect name='HomeNet' interface='Wi-Fi'", script);
 
             File.WriteAllText(Path.Combine(bin.FullName, "interfaces.txt"), "There is 0 interface on the system:\r\n");
