@@ -95,7 +95,6 @@ public partial class MainWindow : Window
         UpdateChannelLabel.Text = T("card.updateChannel");
         UpdateChannelValue.Text = T("card.appOnly");
         VersionText.Text = T("app.version");
-        TopStatusText.Text = T("status.ready");
         CheckUpdatesButton.Content = T("button.checkUpdates");
         LanguageToggleLabel.Text = T("toggle.language");
         LanguageToggleButton.ToolTip = T("toggle.languageTooltip");
@@ -120,17 +119,23 @@ public partial class MainWindow : Window
         HomeCareToolsTitle.Text = T("home.careTools");
         ActionWorkspaceTitle.Text = T("workspace.title");
         ActivityOutputTitle.Text = T("output.title");
-        OutputSummaryText.Text = T("output.ready");
         ProcessMonitorTitle.Text = T("monitor.title");
-        ActivityHeadlineText.Text = T("monitor.none");
-        ActivityStateText.Text = T("status.ready");
+        // The idle texts are set only while no activity runs, so a language or theme toggle does
+        // not hide a running action's or update's state and output.
+        if (!_activityRunning)
+        {
+            TopStatusText.Text = T("status.ready");
+            OutputSummaryText.Text = T("output.ready");
+            ActivityHeadlineText.Text = T("monitor.none");
+            ActivityStateText.Text = T("status.ready");
+            OutputBox.Text = T("output.boxReady");
+        }
         ProcessLabel.Text = T("monitor.process");
         DurationLabel.Text = T("monitor.duration");
         LastUpdateLabel.Text = T("monitor.lastUpdate");
         LogArtifactLabel.Text = T("monitor.log");
         OpenActiveLogButton.Content = T("button.open");
         OpenLogsButton.Content = T("button.openLogs");
-        OutputBox.Text = T("output.boxReady");
         HardwareIntroTitle.Text = T("hardware.title");
         HardwareIntroText.Text = T("hardware.intro");
         CopyAllHardwareButton.Content = T("hardware.copyAll");
@@ -513,8 +518,8 @@ public partial class MainWindow : Window
                 OutputBox.Text = checkResult.Manifest is null
                     ? checkResult.Message
                     : FormatManifest(checkResult.Manifest);
-                // The fourth argument is false here, though the dialog uses a success tone, so the
-                // activity panel reads as failed with progress 0 while the dialog reports success.
+                // The fourth argument is Started; Success keeps its default of true, so the activity
+                // panel reads as complete at 100, as the success dialog does.
                 CompleteActivity(new SystemActionResult(T("activity.updateTitle"), checkResult.Message, OutputBox.Text, false));
                 _dialogs.Notice(this, T("update.title"), checkResult.Message, OutputBox.Text, DialogTone.Success);
                 return;

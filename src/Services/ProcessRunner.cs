@@ -53,8 +53,8 @@ public sealed class ProcessRunner
             return new ProcessRunResult(process.ExitCode, string.Empty, Path.GetFileName(fileName), process.Id);
         }
 
-        // Handlers run on thread-pool threads and may interleave, so stdout and stderr lines share
-        // one buffer in arrival order, not strictly by stream.
+        // Handlers run on thread-pool threads, the two streams' at the same time, so each append
+        // locks the one buffer that stdout and stderr lines share in arrival order.
         process.OutputDataReceived += (_, args) =>
         {
             // A null Data marks end of stream and is not a line.
@@ -63,7 +63,7 @@ public sealed class ProcessRunner
                 return;
             }
 
-            output.AppendLine(args.Data);
+            lock (output) output.AppendLine(args.Data);
             progress?.Report(new RunActivityUpdate("Running", args.Data, Path.GetFileName(fileName), process.Id, null, args.Data));
         };
         process.ErrorDataReceived += (_, args) =>
@@ -73,7 +73,7 @@ public sealed class ProcessRunner
                 return;
             }
 
-            output.AppendLine(args.Data);
+            lock (output) output.AppendLine(args.Data);
             progress?.Report(new RunActivityUpdate("Running", args.Data, Path.GetFileName(fileName), process.Id, null, args.Data));
         };
         process.BeginOutputReadLine();

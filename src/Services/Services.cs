@@ -241,7 +241,7 @@ public sealed class HardwareInventoryService
     {
         var sections = new List<HardwareInfoSection>();
         sections.Add(BuildSingle("Computer", "Machine identity, chassis, and domain/workgroup details.", "Win32_ComputerSystem", ["Name", "Manufacturer", "Model", "SystemType", "Domain", "Workgroup", "PrimaryOwnerName", "UserName", "TotalPhysicalMemory", "NumberOfProcessors", "NumberOfLogicalProcessors", "BootupState"], copyHint));
-        sections.Add(BuildSingle("Operating System", "Windows edition, build, architecture, install date, and last boot.", "Win32_OperatingSystem", ["Caption", "Version", "BuildNumber", "OSArchitecture", "SerialNumber", "InstallDate", "LastBootUpTime", "LocalDateTime", "Locale", "MUILanguages", "TimeZone", "WindowsDirectory", "SystemDirectory"], copyHint));
+        sections.Add(BuildSingle("Operating System", "Windows edition, build, architecture, install date, and last boot.", "Win32_OperatingSystem", ["Caption", "Version", "BuildNumber", "OSArchitecture", "SerialNumber", "InstallDate", "LastBootUpTime", "LocalDateTime", "Locale", "MUILanguages", "CurrentTimeZone", "WindowsDirectory", "SystemDirectory"], copyHint));
         sections.Add(BuildSingle("BIOS / Firmware", "BIOS vendor, release, serial, and SMBIOS details.", "Win32_BIOS", ["Manufacturer", "Name", "Version", "SMBIOSBIOSVersion", "ReleaseDate", "SerialNumber", "SMBIOSMajorVersion", "SMBIOSMinorVersion"], copyHint));
         sections.Add(BuildSingle("Mainboard", "Baseboard manufacturer, model, version, and serial.", "Win32_BaseBoard", ["Manufacturer", "Product", "Version", "SerialNumber"], copyHint));
         sections.Add(BuildMany("Processor", "CPU sockets, cores, logical processors, clock speed, and virtualization status.", "Win32_Processor", ["Name", "Manufacturer", "Description", "SocketDesignation", "NumberOfCores", "NumberOfLogicalProcessors", "MaxClockSpeed", "CurrentClockSpeed", "L2CacheSize", "L3CacheSize", "VirtualizationFirmwareEnabled", "SecondLevelAddressTranslationExtensions", "ProcessorId"], copyHint));
@@ -316,8 +316,10 @@ public sealed class HardwareInventoryService
             var sql = $"SELECT {selected} FROM {scope}";
             if (!string.IsNullOrWhiteSpace(where)) sql += " WHERE " + where;
             using var searcher = new ManagementObjectSearcher(sql);
-            foreach (var value in searcher.Get().Cast<ManagementObject>())
+            using var results = searcher.Get();
+            foreach (var value in results.Cast<ManagementObject>())
             {
+                using var instance = value;
                 var rows = new List<HardwareInfoItem>();
                 foreach (var property in properties) rows.Add(new(ToLabel(property), FormatValue(property, value[property])));
                 // Rows with empty values are dropped here, so a record's first row is the first
@@ -357,8 +359,8 @@ public sealed class HardwareInventoryService
         var text = value.ToString()?.Trim() ?? "";
         if (string.IsNullOrWhiteSpace(text)) return "";
         // Any property whose name contains "Date" or "Time" is parsed as a WMI DMTF timestamp.
-        // Names that merely contain the word, such as EstimatedRunTime or TimeZone, fail to parse
-        // and fall back to the raw text, so every such value still prints.
+        // Names that merely contain the word, such as EstimatedRunTime or CurrentTimeZone, fail to
+        // parse and fall back to the raw text, so every such value still prints.
         if ((property.Contains("Date", StringComparison.OrdinalIgnoreCase) || property.Contains("Time", StringComparison.OrdinalIgnoreCase)) )
         {
             try { var date = ManagementDateTimeConverter.ToDateTime(text); return date.ToString("yyyy-MM-dd HH:mm:ss"); }

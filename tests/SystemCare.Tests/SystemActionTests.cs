@@ -129,6 +129,12 @@ public class SystemActionTests
         Assert.Contains("err-line", result.Output);
         Assert.Equal(["err-line", "out-line"], progress.Items.Select(update => update.OutputLine).OfType<string>().Order());
         Assert.Equal("Warning", progress.Items[^1].State);
+
+        // With free pool threads, as in the app, the handlers of two busy streams run at once;
+        // every line of each is kept.
+        ThreadPool.SetMinThreads(8, 8);
+        var busy = await new ProcessRunner().RunHiddenAsync("sh", "-c \"seq 300000 & seq 300000 >&2; wait\"", _paths.AppRoot);
+        Assert.Equal(600000, busy.Output.Split(Environment.NewLine).Length);
     }
 
     [Fact]
