@@ -1,10 +1,3 @@
-using System.Net.Http;
-using System.Text.Json;
-using System.Threading.Channels;
-using System.Windows;
-using System.Windows.Threading;
-using GardeLia.SystemCare.Models;
-
 namespace GardeLia.SystemCare.Services
 {
     /// <summary>

@@ -4,9 +4,6 @@ using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
-using GardeLia.SystemCare;
 using GardeLia.SystemCare.Models;
 
 namespace GardeLia.SystemCare.Services;
