@@ -89,13 +89,20 @@ public sealed record AppPreferences(
 
 public sealed class DriverVaultService
 {
-    private AppPaths paths; private ProcessRunner runner; public DriverVaultService(AppPaths paths, ProcessRunner runner) { this.paths = paths; this.runner = runner; }
+    private readonly AppPaths _paths;
+    private readonly ProcessRunner _runner;
+
+    public DriverVaultService(AppPaths paths, ProcessRunner runner)
+    {
+        _paths = paths;
+        _runner = runner;
+    }
 
     public SystemActionResult CreateBackup(IProgress<RunActivityUpdate>? progress)
     {
-        paths.Ensure();
+        _paths.Ensure();
         var stamp = $"SystemCareDriverBackup_{DateTime.Now:yyyyMMdd_HHmmss}";
-        var backupDir = Path.Combine(paths.DriverBackupsDir, stamp);
+        var backupDir = Path.Combine(_paths.DriverBackupsDir, stamp);
         var driversDir = Path.Combine(backupDir, "drivers");
         // The script is built with an interpolated verbatim string, so "" yields a literal quote
         // and {{ }} a literal brace for the PowerShell hashtable. Paths enter only through
@@ -164,7 +171,7 @@ Write-SystemCareLog ""Driver Vault backup complete. INF files exported: $driverC
 
         // The elevated script runs in a separate process. The result reports only that it started,
         // not that the backup succeeded.
-        var launched = runner.StartElevatedPowerShellScript("Driver Vault backup", script, "driver_vault_backup", paths, progress);
+        var launched = _runner.StartElevatedPowerShellScript("Driver Vault backup", script, "driver_vault_backup", _paths, progress);
         return new SystemActionResult(
             "Create Driver Vault Backup",
             "Elevated Driver Vault backup helper started.",
@@ -174,11 +181,11 @@ Write-SystemCareLog ""Driver Vault backup complete. INF files exported: $driverC
 
     public SystemActionResult RestoreLatestBackup(IProgress<RunActivityUpdate>? progress)
     {
-        paths.Ensure();
+        _paths.Ensure();
         var latest = GetLatestBackup();
         if (latest is null)
         {
-            return new SystemActionResult("Restore Driver Vault Backup", "No Driver Vault backup was found.", "Create a backup first, or place a backup under:\r\n" + paths.DriverBackupsDir, false, false);
+            return new SystemActionResult("Restore Driver Vault Backup", "No Driver Vault backup was found.", "Create a backup first, or place a backup under:\r\n" + _paths.DriverBackupsDir, false, false);
         }
 
         var driversDir = Path.Combine(latest.FullName, "drivers");
@@ -194,7 +201,7 @@ Write-SystemCareLog ""Driver Vault restore source: $driversDir""
 Write-SystemCareLog ""Installing INF drivers with pnputil""
 pnputil /add-driver ""$driversDir\*.inf"" /subdirs /install | Out-File $logPath -Append
 Write-SystemCareLog ""Driver Vault restore command finished""";
-        var launched = runner.StartElevatedPowerShellScript("Driver Vault restore", script, "driver_vault_restore", paths, progress);
+        var launched = _runner.StartElevatedPowerShellScript("Driver Vault restore", script, "driver_vault_restore", _paths, progress);
         return new SystemActionResult(
             "Restore Driver Vault Backup",
             "Elevated Driver Vault restore helper started.",
@@ -204,9 +211,9 @@ Write-SystemCareLog ""Driver Vault restore command finished""";
 
     public SystemActionResult OpenBackups()
     {
-        paths.Ensure();
-        runner.OpenPath(paths.DriverBackupsDir);
-        return new("Open Driver Vault", "Opened the Driver Vault backup folder.", paths.DriverBackupsDir, false, true);
+        _paths.Ensure();
+        _runner.OpenPath(_paths.DriverBackupsDir);
+        return new("Open Driver Vault", "Opened the Driver Vault backup folder.", _paths.DriverBackupsDir, false, true);
     }
 
     /// <summary>
@@ -214,18 +221,18 @@ Write-SystemCareLog ""Driver Vault restore command finished""";
     /// the actual folder name can differ.
     /// </summary>
     public string PreviewBackupTarget()
-        => Path.Combine(paths.DriverBackupsDir, $"SystemCareDriverBackup_{DateTime.Now:yyyyMMdd_HHmmss}");
+        => Path.Combine(_paths.DriverBackupsDir, $"SystemCareDriverBackup_{DateTime.Now:yyyyMMdd_HHmmss}");
 
     public DirectoryInfo? GetLatestBackup()
     {
-        if (!Directory.Exists(paths.DriverBackupsDir))
+        if (!Directory.Exists(_paths.DriverBackupsDir))
         {
             return null;
         }
 
         // The newest backup is picked by folder last-write time, not by the timestamp in the name.
         // A folder that was touched later, or copied in by hand, can win.
-        return new DirectoryInfo(paths.DriverBackupsDir)
+        return new DirectoryInfo(_paths.DriverBackupsDir)
             .EnumerateDirectories("SystemCareDriverBackup_*", SearchOption.TopDirectoryOnly)
             .OrderByDescending(directory => directory.LastWriteTimeUtc)
             .FirstOrDefault();
@@ -263,8 +270,8 @@ public sealed class HardwareInventoryService
     {
         // Only the first instance is used. If the query returns nothing, or returns a record whose
         // rows were all empty, the section shows a status line instead.
-        var item = Query(scope, properties).FirstOrDefault() is { Count: > 0 } first ? first : [new("Status", "No data reported")];
-        return BuildSection(title, summary, copyHint, item);
+        var items = Query(scope, properties).FirstOrDefault() is { Count: > 0 } first ? first : [new("Status", "No data reported")];
+        return BuildSection(title, summary, copyHint, items);
     }
 
     private static HardwareInfoSection BuildMany(string title, string summary, string scope, IReadOnlyList<string> properties, string copyHint, string? where = null)
@@ -322,7 +329,7 @@ public sealed class HardwareInventoryService
                 // Rows with empty values are dropped here, so a record's first row is the first
                 // non-empty property and may not be the first one requested. A record can also end
                 // up empty.
-                records.Add(rows.Where(value => !string.IsNullOrWhiteSpace(value.Value)).ToList());
+                records.Add(rows.Where(row => !string.IsNullOrWhiteSpace(row.Value)).ToList());
             }
         }
         catch (Exception ex)
@@ -358,7 +365,7 @@ public sealed class HardwareInventoryService
         // Any property whose name contains "Date" or "Time" is parsed as a WMI DMTF timestamp.
         // Names that merely contain the word, such as EstimatedRunTime or CurrentTimeZone, fail to
         // parse and fall back to the raw text, so every such value still prints.
-        if ((property.Contains("Date", StringComparison.OrdinalIgnoreCase) || property.Contains("Time", StringComparison.OrdinalIgnoreCase)) )
+        if (property.Contains("Date", StringComparison.OrdinalIgnoreCase) || property.Contains("Time", StringComparison.OrdinalIgnoreCase))
         {
             try { var date = ManagementDateTimeConverter.ToDateTime(text); return date.ToString("yyyy-MM-dd HH:mm:ss"); }
             catch { return text; }
