@@ -174,12 +174,12 @@ public partial class MainWindow : Window
         SetBrush("CardHoverBrush", isDark ? Color.FromRgb(24, 34, 50) : Color.FromRgb(248, 250, 252));
         // FindResource is read after SetBrush has replaced the entries, so these elements get the
         // new theme's brushes.
-        Background = FindResource("SoftBrush") as System.Windows.Media.Brush;
-        MainPanel.Background = FindResource("SoftBrush") as System.Windows.Media.Brush;
-        TopPanel.Background = FindResource("SurfaceBrush") as System.Windows.Media.Brush;
-        SidebarPanel.Background = new System.Windows.Media.SolidColorBrush(isDark ? Color.FromRgb(5, 10, 22) : Color.FromRgb(23, 32, 51));
-        OutputBox.Background = FindResource("SurfaceBrush") as System.Windows.Media.Brush;
-        OutputBox.Foreground = FindResource("InkBrush") as System.Windows.Media.Brush;
+        Background = FindResource("SoftBrush") as Brush;
+        MainPanel.Background = FindResource("SoftBrush") as Brush;
+        TopPanel.Background = FindResource("SurfaceBrush") as Brush;
+        SidebarPanel.Background = new SolidColorBrush(isDark ? Color.FromRgb(5, 10, 22) : Color.FromRgb(23, 32, 51));
+        OutputBox.Background = FindResource("SurfaceBrush") as Brush;
+        OutputBox.Foreground = FindResource("InkBrush") as Brush;
     }
 
     /// <summary>
@@ -188,7 +188,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void SetBrush(string key, Color color)
     {
-        Application.Current.Resources[key] = new System.Windows.Media.SolidColorBrush(color);
+        Application.Current.Resources[key] = new SolidColorBrush(color);
     }
 
     private void Navigate_Click(object sender, RoutedEventArgs e)
@@ -422,10 +422,10 @@ public partial class MainWindow : Window
     /// </summary>
     private static IEnumerable<T> FindVisualChildren<T>(DependencyObject parent) where T : DependencyObject
     {
-        var count = System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent);
+        var count = VisualTreeHelper.GetChildrenCount(parent);
         for (var index = 0; index < count; index++)
         {
-            var child = System.Windows.Media.VisualTreeHelper.GetChild(parent, index);
+            var child = VisualTreeHelper.GetChild(parent, index);
             if (child is T typed)
             {
                 yield return typed;
